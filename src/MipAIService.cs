@@ -22,6 +22,16 @@ namespace Brimerel.MIP.AI.AIServices
         protected Type _aiHelpers;
 
         /// <summary>
+        /// Code of a finished asynchronous command, also the seconds that a simulated run waits.
+        /// </summary>
+        protected const int ANIML_RESULT = SiLAReturnCodes.AsyncCmdFinished;
+        /// <summary>
+        /// Queue position of an accepted run, as the other commands pass it.
+        /// </summary>
+        protected const int ASYNCHRESULTCOMPLETED = 1;
+        protected const int RETURNWHENTASKCOMPLETED = SiLAReturnCodes.AsyncCmdAccepted;
+
+        /// <summary>
         /// MipAIService constructor.
         /// </summary>
         /// <param name="ai">AIMipEngine</param>

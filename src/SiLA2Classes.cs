@@ -9,11 +9,11 @@ using System.Runtime.Serialization;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Collections;
-using AIEngine;
 using Brimerel.MIP.AI;
 using System.Security.Cryptography;
 using System.ServiceModel.Description;
 using System.Web.Services.Description;
+using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
@@ -496,6 +496,7 @@ namespace Brimerel.MIP.AI.AIServices
                         else if (_subState.Value == SiLASubstate.processing)
                         {
                             _subState = SiLASubstate.responseWaiting;
+                            nextState = State.Idle;
                         }
                         else
                         {
@@ -879,7 +880,7 @@ namespace Brimerel.MIP.AI.AIServices
                     if (responseType.CompareTo(WsdlParamOrReturnDocumentationAttribute.ResponseType.complexResponse.ToString()) == 0)
                     {
                         XmlElement typeNameE = owner.CreateElement("TypeName");
-                        typeNameE.InnerText = responseType.ToString();
+                        typeNameE.InnerText = formal.TypeName;
                         returnsElement.AppendChild(typeNameE);
                     }
                     else
@@ -899,6 +900,7 @@ namespace Brimerel.MIP.AI.AIServices
                             InsertValueAttributes(owner, returnsElement, formal.Value6Name, formal.Value6Type, formal.Value6Unit);
                             InsertValueAttributes(owner, returnsElement, formal.Value7Name, formal.Value7Type, formal.Value7Unit);
                             InsertValueAttributes(owner, returnsElement, formal.Value8Name, formal.Value8Type, formal.Value8Unit);
+                            InsertValueAttributes(owner, returnsElement, formal.Value9Name, formal.Value9Type, formal.Value9Unit);
                             
                         }
                     }
@@ -993,6 +995,59 @@ namespace Brimerel.MIP.AI.AIServices
 		/// </summary>
 		public void Validate(OperationDescription description) { }
     }
+
+	/// <summary>
+	/// Marks every operation parameter of the attributed ServiceContract as required (minOccurs 1) in the exported WSDL.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Interface | AttributeTargets.Class)]
+	public class RequiredParametersBehaviorAttribute : Attribute, IContractBehavior, IWsdlExportExtension
+	{
+		/// <summary>
+		/// Implements IWsdlExportExtension.ExportContract. The message schemas are complete only once the endpoint is exported.
+		/// </summary>
+		public void ExportContract(WsdlExporter exporter, WsdlContractConversionContext context) { }
+
+		/// <summary>
+		/// Implements IWsdlExportExtension.ExportEndpoint: sets minOccurs 1 on each parameter of each operation's request message.
+		/// </summary>
+		public void ExportEndpoint(WsdlExporter exporter, WsdlEndpointConversionContext context)
+		{
+			foreach (OperationDescription operation in context.Endpoint.Contract.Operations)
+			{
+				MessageBodyDescription body = operation.Messages[0].Body;
+				foreach (XmlSchema schema in exporter.GeneratedXmlSchemas.Schemas(body.WrapperNamespace))
+				{
+					XmlSchemaElement wrapper = schema.Elements[new XmlQualifiedName(body.WrapperName, body.WrapperNamespace)] as XmlSchemaElement;
+					XmlSchemaComplexType type = wrapper == null ? null : wrapper.SchemaType as XmlSchemaComplexType;
+					XmlSchemaSequence sequence = type == null ? null : type.Particle as XmlSchemaSequence;
+					if (sequence == null)
+						continue;
+					foreach (XmlSchemaElement parameter in sequence.Items.OfType<XmlSchemaElement>())
+						parameter.MinOccursString = "1";
+				}
+			}
+		}
+
+		/// <summary>
+		/// Implements IContractBehavior.AddBindingParameters.
+		/// </summary>
+		public void AddBindingParameters(ContractDescription description, ServiceEndpoint endpoint, BindingParameterCollection parameters) { }
+
+		/// <summary>
+		/// Implements IContractBehavior.ApplyClientBehavior.
+		/// </summary>
+		public void ApplyClientBehavior(ContractDescription description, ServiceEndpoint endpoint, ClientRuntime proxy) { }
+
+		/// <summary>
+		/// Implements IContractBehavior.ApplyDispatchBehavior.
+		/// </summary>
+		public void ApplyDispatchBehavior(ContractDescription description, ServiceEndpoint endpoint, DispatchRuntime dispatch) { }
+
+		/// <summary>
+		/// Implements IContractBehavior.Validate.
+		/// </summary>
+		public void Validate(ContractDescription description, ServiceEndpoint endpoint) { }
+	}
 
     /// <summary>
     /// Documents an operation parameter or return value, producing the text in the WSDL documentation element.

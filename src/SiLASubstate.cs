@@ -14,5 +14,6 @@ namespace Brimerel.MIP.AI.AIServices
     [EnumMember] asynchPaused,
     [EnumMember] processing,
     [EnumMember] responseWaiting,
+    [EnumMember] notSpecified,
   }
 }
