@@ -256,6 +256,7 @@ namespace Brimerel.MIP.AI.AIServices
                             UpdateStateError(requestId, _requestCatalog.Values.Where(x => x.RequestId == requestId).Select(x => x.CommandName).First(), msg, (int)SiLAReturnCode.SdkError);
                             return false;
                         }
+                        fileName = directoryPath + "\\" + fileName;
                     }
                     else
                         fileName = directoryPath + "\\" + fileName;

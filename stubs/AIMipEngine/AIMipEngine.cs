@@ -22,7 +22,7 @@ namespace Brimerel.MIP.AI.AIEngine
         public const int PlateColumns = 12;
         public const int MinWavelength = 200;
         public const int MaxWavelength = 1000;
-        private const int WellReadMilliseconds = 10;
+        private const int WellReadMilliseconds = 5;
         private const double AmbientTemperature = 22;
         private const double TemperatureRatePerSecond = 1;
         private static readonly string[] KindNames = { "Measurement", "Absorbance", "Fluorescence", "Luminescence", "AlphaScreen" };
