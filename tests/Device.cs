@@ -171,13 +171,27 @@ namespace Brimerel.MIP.AI.AIServices.Tests
             return process;
         }
 
+        private static readonly Random Ports = new Random();
+
+        /// <summary>A free port below Linux's ephemeral range, so that no client connection takes it before the service binds it.</summary>
         public static int FreePort()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, Ports.Next(20000, 32000));
+                try
+                {
+                    listener.Start();
+                    return ((IPEndPoint)listener.LocalEndpoint).Port;
+                }
+                catch (SocketException)
+                {
+                }
+                finally
+                {
+                    listener.Stop();
+                }
+            }
         }
 
         private static void CopyFolder(string from, string to)
