@@ -49,7 +49,7 @@ namespace Brimerel.MIP.AI.AIServices.Tests
             document.Save(settingsPath);
             _receiver = Start(Path.Combine(Root, "stubs", "EventReceiver", "bin", Configuration, "net48", "EventReceiver.exe"), ReceiverUri, _received);
             _service = Start(Path.Combine(Folder, "AIServices.exe"), Uri, _output);
-            Assert.True(WaitFor(() => Has(_received, "listens on") && Has(_output, "listens on")), "started: " + Output);
+            Assert.True(WaitFor(() => Has(_received, "listens on") && Has(_output, "listens on") && Accepts(Uri) && Accepts(ReceiverUri)), "started: " + Output);
             Service = new ChannelFactory<IReaderAIService>(new BasicHttpBinding(), Uri).CreateChannel();
         }
 
@@ -150,6 +150,19 @@ namespace Brimerel.MIP.AI.AIServices.Tests
         private static List<string> Lines(List<string> lines)
         {
             lock (lines) return lines.ToList();
+        }
+
+        private static bool Accepts(string uri)
+        {
+            try
+            {
+                using (new TcpClient("localhost", new System.Uri(uri).Port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         private static bool Has(List<string> lines, string text)

@@ -18,10 +18,10 @@ namespace Brimerel.MIP.AI.AIEngine
 {
     public class AIMipEngine : IAIEngine
     {
-        public const int PlateRows = 8;
-        public const int PlateColumns = 12;
-        public const int MinWavelength = 200;
-        public const int MaxWavelength = 1000;
+        private const int PlateRows = 8;
+        private const int PlateColumns = 12;
+        private const int MinWavelength = 200;
+        private const int MaxWavelength = 1000;
         private const int WellReadMilliseconds = 5;
         private const double AmbientTemperature = 22;
         private const double TemperatureRatePerSecond = 1;

@@ -7,7 +7,7 @@ namespace Brimerel.MIP.AI.AIEngine
 {
     public class AIReaderEngine : AIMipEngine
     {
-        public const double MaxIncubatorTemperature = 45;
+        private const double MaxIncubatorTemperature = 45;
 
         public void OpenDoor(string serialNumber)
         {
