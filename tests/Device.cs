@@ -187,7 +187,7 @@ namespace Brimerel.MIP.AI.AIServices.Tests
         private static readonly Random Ports = new Random();
 
         /// <summary>A free port below Linux's ephemeral range, so that no client connection takes it before the service binds it.</summary>
-        public static int FreePort()
+        private static int FreePort()
         {
             while (true)
             {

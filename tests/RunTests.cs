@@ -10,13 +10,18 @@ using Xunit;
 
 namespace Brimerel.MIP.AI.AIServices.Tests
 {
-    public class RunTests
+    public class RunTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "aiservices-runs-" + Guid.NewGuid().ToString("N"));
 
         public RunTests()
         {
             Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
         }
 
         /// <summary>The shipped example session, copied, with changes to its auto-export settings.</summary>
