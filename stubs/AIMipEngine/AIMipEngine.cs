@@ -30,6 +30,7 @@ namespace Brimerel.MIP.AI.AIEngine
 
         private readonly List<AIInstrumentInfo> _connected = new List<AIInstrumentInfo>();
         private readonly List<ErrorLogData> _errors = new List<ErrorLogData>();
+        private readonly object _runStart = new object();
         private System.Timers.Timer _statusTimer;
         private CancellationTokenSource _run = new CancellationTokenSource();
         private Task _runTask = Task.CompletedTask;
@@ -280,7 +281,7 @@ namespace Brimerel.MIP.AI.AIEngine
         /// <summary>Starts the run in the background; false while another run goes on.</summary>
         public Task<bool> ExecuteSession(Session session)
         {
-            lock (_connected)
+            lock (_runStart)
             {
                 if (IsExecuting)
                     return Task.FromResult(false);
