@@ -9,6 +9,7 @@ using System.Xml;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace Brimerel.MIP.AI.AIServices
 {
@@ -55,14 +56,15 @@ namespace Brimerel.MIP.AI.AIServices
         protected IEventReceiver _eventReceiver;
         /// <summary>
         /// Keyed by requestId. An entry lives from acceptance until the event receiver acknowledges
-        /// its response, and while it lives the same id is rejected with code 6.
+        /// its response, and while it lives the same id is rejected with code 6. Commands and their
+        /// background tasks use it at the same time, so it is a concurrent dictionary.
         /// </summary>
-        protected Dictionary<int, SiLACommandDescription> _requestCatalog;
+        protected IDictionary<int, SiLACommandDescription> _requestCatalog;
         /// <summary>
         /// Sub-states reported by GetStatus. Pause and Delay entries are kept here, and the count
         /// doubles as the queue position.
         /// </summary>
-        protected Dictionary<int, SiLACommandDescription> _requestSubCatalog;
+        protected IDictionary<int, SiLACommandDescription> _requestSubCatalog;
         protected bool _isLocked;
         protected bool _isLogin;
         protected bool _statusEventEnabled;
@@ -85,6 +87,11 @@ namespace Brimerel.MIP.AI.AIServices
         protected bool _keepCurrentState;
         protected bool _isAiDeviceInSettings;
         protected bool _resetting;
+        /// <summary>
+        /// Timer of the current lock's timeout. A new lock timeout replaces it, and unlocking stops
+        /// it.
+        /// </summary>
+        protected System.Timers.Timer _lockTimer;
         /// <summary>
         /// DateTime.MinValue stands for "not started".
         /// </summary>
@@ -164,8 +171,8 @@ namespace Brimerel.MIP.AI.AIServices
             _logFilePath = logPath;
             _traceSource = new TraceSource("AISiLATrace");
             _isLocked = false;
-            _requestCatalog = new Dictionary<int, SiLACommandDescription>();
-            _requestSubCatalog = new Dictionary<int, SiLACommandDescription>();
+            _requestCatalog = new ConcurrentDictionary<int, SiLACommandDescription>();
+            _requestSubCatalog = new ConcurrentDictionary<int, SiLACommandDescription>();
             _stateMachine = StateMachine.Instance;
             _isSimulator = false;
             _statusEventEnabled = true;
@@ -254,8 +261,8 @@ namespace Brimerel.MIP.AI.AIServices
         }
 
         /// <summary>
-        /// Reset is the only command that may reuse a requestId that is still in the catalog. A
-        /// reused id still reaches GenerateNewRequest, though.
+        /// Reset is the only command that may reuse a requestId that is still in the catalog. The
+        /// old entry is dropped before the Reset request takes its place.
         /// </summary>
         public SiLAReturnValue Reset(int requestId, string lockId, string deviceId, string eventReceiverURI, string PMSId, string errorHandlingTimeout, bool simulationMode)
         {
@@ -295,6 +302,7 @@ namespace Brimerel.MIP.AI.AIServices
                     return retVal;
                 }
             }
+            _requestCatalog.Remove(requestId);
             GenerateNewRequest(requestId, "Reset");
             _lockId = lockId;
             _deviceId = deviceId;
@@ -311,12 +319,15 @@ namespace Brimerel.MIP.AI.AIServices
             _simulationMode = simulationMode;
 
             // Saves the real identity before overwriting it. A second simulated Reset in a row
-            // would save the simulation values over it.
+            // finds the simulation serial and keeps the saved real identity.
             if (_simulationMode)
             {
-                _tempDeviceSerialNumber = _deviceSerialNumber;
-                _tempDeviceName = _deviceName;
-                _tempDeviceFirmwareVersion = _deviceFirmwareVersion;
+                if (_deviceSerialNumber != SIMULATIONDEVICESERIALNUMBER)
+                {
+                    _tempDeviceSerialNumber = _deviceSerialNumber;
+                    _tempDeviceName = _deviceName;
+                    _tempDeviceFirmwareVersion = _deviceFirmwareVersion;
+                }
                 _deviceSerialNumber = SIMULATIONDEVICESERIALNUMBER;
                 _deviceName = "Simulation mode";
                 _deviceFirmwareVersion = "1.00.0";
@@ -507,6 +518,8 @@ namespace Brimerel.MIP.AI.AIServices
                     lockTimer.Interval = Statics.TranslateSOAPDurationToTimeSpan(lockTimeout).TotalMilliseconds;
                 }
                 lockTimer.Enabled = true;
+                _lockTimer?.Dispose();
+                _lockTimer = lockTimer;
             }
             string msg = string.Format("Lock(): Now locked with ID: {0}", lockId);
             UpdateState(requestId, msg, TraceEventType.Information, TransitionType.Lock);
@@ -522,6 +535,7 @@ namespace Brimerel.MIP.AI.AIServices
             }
             _lockId = string.Empty;
             _isLocked = false;
+            _lockTimer?.Dispose();
             string msg = string.Format("UnlockDevice(): Now unlocked");
             // requestId 0 comes from the lock timer. There is no catalog entry to answer, so only
             // the state is moved.
@@ -573,8 +587,7 @@ namespace Brimerel.MIP.AI.AIServices
         }
 
         /// <summary>
-        /// Throws on a duplicate id. Callers validate first, except Reset, where a reused id
-        /// reaches the throw.
+        /// Throws on a duplicate id. Callers validate first, and Reset drops a reused id before.
         /// </summary>
         protected void GenerateNewRequest(int requestId, string commandName, int queuePos = 1)
         {
@@ -684,6 +697,8 @@ namespace Brimerel.MIP.AI.AIServices
             catch (Exception e)
             {
                 Console.WriteLine(String.Format("\nException: {0}", e.Message));
+                // A failed call can leave the channel faulted, so the next event builds a new one.
+                _eventReceiver = null;
             }
         }
 
@@ -717,6 +732,7 @@ namespace Brimerel.MIP.AI.AIServices
                 catch (Exception e)
                 {
                     Console.WriteLine(String.Format("\nException: {0}", e.Message));
+                    _eventReceiver = null;
                 }
             }
         }
@@ -739,6 +755,7 @@ namespace Brimerel.MIP.AI.AIServices
             catch (Exception e)
             {
                 Console.WriteLine(String.Format("\nException: {0}", e.Message));
+                _eventReceiver = null;
             }
         }
 
@@ -770,10 +787,11 @@ namespace Brimerel.MIP.AI.AIServices
             // XML value and leaves the state with an OK transition.
             if (code == 13 || code == 7 || code == 11)
             {
+                // The message tag takes XML content as it is, so the text is escaped here.
                 string errMsg = MessageGenerator.GenerateXMLReturnValue(new SiLAReturnValue()
                 {
                     ReturnCode = code,
-                    Message = msg,
+                    Message = System.Security.SecurityElement.Escape(msg),
                     Duration = DEFAULT_DURATION,
                     DeviceClass = _siLADeviceClass
                 }, true);

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security;
 using System.Xml.Serialization;
-using System.Web;
 using System.Xml.Linq;
 
 namespace Brimerel.MIP.AI.AIServices
@@ -164,7 +164,7 @@ namespace Brimerel.MIP.AI.AIServices
             string xmlString = string.Empty;
             foreach (Tuple<string, string, object> parameter in attributes)
             {
-                xmlString += string.Format("<{0} parameterType=\"{1}\" name=\"{2}\">", tag, parameter.Item1, parameter.Item2);
+                xmlString += string.Format("<{0} parameterType=\"{1}\" name=\"{2}\">", tag, parameter.Item1, SecurityElement.Escape(parameter.Item2));
                 string value = string.Empty;
 
                 // to handle strings, bools, numbers.
@@ -181,7 +181,7 @@ namespace Brimerel.MIP.AI.AIServices
                     value = parameter.Item3.ToString();
                 }
 
-                xmlString += $"{StartTag(parameter.Item1)}{value}{EndTag(parameter.Item1)}";
+                xmlString += $"{StartTag(parameter.Item1)}{SecurityElement.Escape(value)}{EndTag(parameter.Item1)}";
                 xmlString += EndTag(XML_PARAMETER);
             }
 
@@ -225,7 +225,7 @@ namespace Brimerel.MIP.AI.AIServices
             using (StringWriter writer = new StringWriter())
             {
                 serializer.Serialize(writer, ev);
-                returnString = HttpUtility.HtmlDecode(writer.ToString());
+                returnString = writer.ToString();
             }
 
             return returnString;

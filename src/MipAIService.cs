@@ -271,9 +271,8 @@ namespace Brimerel.MIP.AI.AIServices
                         fileName = Path.GetDirectoryName(fileName) + "\\" + newFilenameStart + Path.GetExtension(fileName);
                     }
 
-                    // The extension check is case-sensitive. For example, ".PDF" is not matched,
-                    // so it is exported as XLSX and ".xlsx" is appended.
-                    string ext = Path.GetExtension(fileName);
+                    // The extension check ignores case, so ".PDF" is exported as PDF.
+                    string ext = Path.GetExtension(fileName).ToLowerInvariant();
                     exportCommand = ExportCommand.XLSX;
                     if (ext.CompareTo(".pdf") == 0)
                     {
@@ -327,7 +326,7 @@ namespace Brimerel.MIP.AI.AIServices
                     fileName = Path.GetTempPath() + _session.Name + ".xlsx";
                 }
 
-                string ext = Path.GetExtension(fileName);
+                string ext = Path.GetExtension(fileName).ToLowerInvariant();
                 exportCommand = ExportCommand.XLSX;
                 if (ext.CompareTo(".pdf") == 0)
                 {
@@ -1022,6 +1021,7 @@ namespace Brimerel.MIP.AI.AIServices
                     await Task.Run(() => GetConnectedInstrument());
                     if (_instrument == null)
                     {
+                        _resetting = false;
                         UpdateStateError(requestId, "Reset", "No instrument found", (int)SiLAReturnCode.AsychronousProcessingError);
                         return;
                     }

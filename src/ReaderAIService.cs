@@ -38,11 +38,8 @@ namespace Brimerel.MIP.AI.AIServices
                     UpdateStateError(requestId, commandName, "No instrument found", 13);
                     return;
                 }
-                Task.Run(() =>
-                {
-                    return _readerAIEngine.GetMethod("OpenDoor").Invoke(_aiEngine,
-                        new object[] { _instrument.SerialNumber });
-                });
+                _readerAIEngine.GetMethod("OpenDoor").Invoke(_aiEngine,
+                    new object[] { _instrument.SerialNumber });
             }
             UpdateState(requestId, commandName + "()", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
         }
@@ -60,10 +57,7 @@ namespace Brimerel.MIP.AI.AIServices
                     UpdateStateError(requestId, commandName, "No instrument found", 13);
                     return;
                 }
-                Task.Run(() =>
-                {
-                    return _readerAIEngine.GetMethod("CloseDoor").Invoke(_aiEngine, new object[] {_instrument.SerialNumber});
-                });
+                _readerAIEngine.GetMethod("CloseDoor").Invoke(_aiEngine, new object[] {_instrument.SerialNumber});
             }
             UpdateState(requestId, commandName + "()", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
         }
@@ -168,12 +162,17 @@ namespace Brimerel.MIP.AI.AIServices
                     return;
                 }
                 var parentNode = doc.DocumentElement.SelectNodes("/ParameterSet");
+                if (parentNode.Count == 0)
+                {
+                    UpdateStateError(requestId, "SetParameters", "ParameterSet not found", 9);
+                    return;
+                }
                 List<Tuple<string, double>> gasChilds = new List<Tuple<string, double>>();
                 foreach (XmlNode node in parentNode[0].ChildNodes)
                 {
                     // Primero validamos los gases, y solo si son ambos validos, se setean
                     double val = 0;
-                    if (node.Attributes["name"].Value.CompareTo("GasAtmosphereO2") == 0)
+                    if (node.Attributes?["name"]?.Value.CompareTo("GasAtmosphereO2") == 0)
                     {
                         if (Double.TryParse(node.InnerText, System.Globalization.NumberStyles.Any,
                                 System.Globalization.CultureInfo.InvariantCulture, out val))
@@ -188,7 +187,7 @@ namespace Brimerel.MIP.AI.AIServices
                             }
                         }
                     }
-                    if (node.Attributes["name"].Value.CompareTo("GasAtmosphereCO2") == 0)
+                    if (node.Attributes?["name"]?.Value.CompareTo("GasAtmosphereCO2") == 0)
                     {
                         if (Double.TryParse(node.InnerText, System.Globalization.NumberStyles.Any,
                                 System.Globalization.CultureInfo.InvariantCulture, out val))
@@ -224,7 +223,7 @@ namespace Brimerel.MIP.AI.AIServices
                 }
                 foreach (XmlNode node in parentNode[0].ChildNodes)
                 {
-                    string paramName = node.Attributes["name"].Value;
+                    string paramName = node.Attributes?["name"]?.Value;
 
                     if (!String.IsNullOrEmpty(paramName))
                     {
@@ -363,6 +362,11 @@ namespace Brimerel.MIP.AI.AIServices
                                             return;
                                         }
                                     }
+                                    else
+                                    {
+                                        UpdateStateError(requestId, "SetParameters", "MeasurementStep value not valid", 9);
+                                        return;
+                                    }
                                 }
                                 else
                                 {
@@ -385,6 +389,11 @@ namespace Brimerel.MIP.AI.AIServices
                                             UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", 9);
                                             return;
                                         }
+                                    }
+                                    else
+                                    {
+                                        UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", 9);
+                                        return;
                                     }
                                 }
                                 else
@@ -409,6 +418,11 @@ namespace Brimerel.MIP.AI.AIServices
                                             return;
                                         }
                                     }
+                                    else
+                                    {
+                                        UpdateStateError(requestId, "SetParameters", "Wavelength2 value not valid", 9);
+                                        return;
+                                    }
                                 }
                                 else
                                 {
@@ -431,6 +445,11 @@ namespace Brimerel.MIP.AI.AIServices
                                             UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", 9);
                                             return;
                                         }
+                                    }
+                                    else
+                                    {
+                                        UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", 9);
+                                        return;
                                     }
                                 }
                                 else
@@ -537,7 +556,7 @@ namespace Brimerel.MIP.AI.AIServices
                 {
                     if (_session.State.HasFlag(SessionState.Executed) || _session.State.HasFlag(SessionState.Exported))
                     {
-                        string ext = Path.GetExtension(filename);
+                        string ext = Path.GetExtension(filename).ToLowerInvariant();
                         // Default us an XLSX file
                         ExportCommand exType = ExportCommand.XLSX;
 
@@ -604,7 +623,7 @@ namespace Brimerel.MIP.AI.AIServices
             Task.Run(() =>
             {
                 DoOpenDoor(requestId, "OpenDoor");
-            });
+            }).ContinueWith(t => UpdateStateError(requestId, "OpenDoor", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             returnNow.ReturnCode = 2;
 
@@ -623,11 +642,11 @@ namespace Brimerel.MIP.AI.AIServices
                 return returnNow;
             }
 
-            GenerateNewRequest(requestId, "OpenDoor", 1);
+            GenerateNewRequest(requestId, "PrepareForOutput", 1);
             Task.Run(() =>
             {
                 DoOpenDoor(requestId, "PrepareForOutput");
-            });
+            }).ContinueWith(t => UpdateStateError(requestId, "PrepareForOutput", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             returnNow.ReturnCode = 2;
 
@@ -651,7 +670,7 @@ namespace Brimerel.MIP.AI.AIServices
             Task.Run(() =>
             {
                 DoCloseDoor(requestId, "CloseDoor");
-            });
+            }).ContinueWith(t => UpdateStateError(requestId, "CloseDoor", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             returnNow.ReturnCode = 2;
 
@@ -674,7 +693,7 @@ namespace Brimerel.MIP.AI.AIServices
             Task.Run(() =>
             {
                 DoCloseDoor(requestId, "PrepareForInput");
-            });
+            }).ContinueWith(t => UpdateStateError(requestId, "PrepareForInput", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             returnNow.ReturnCode = 2;
 
@@ -697,7 +716,7 @@ namespace Brimerel.MIP.AI.AIServices
             Task.Run(() =>
             {
                 return DoSetTemperature(requestId, temperature);
-            });
+            }).ContinueWith(t => UpdateStateError(requestId, "SetTemperature", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             returnNow.ReturnCode = 2;
 
@@ -719,7 +738,7 @@ namespace Brimerel.MIP.AI.AIServices
             Task.Run(() =>
             {
                 return DoGetTemperature(requestId);
-            });
+            }).ContinueWith(t => UpdateStateError(requestId, "GetTemperature", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             returnNow.ReturnCode = 2;
 
@@ -790,7 +809,7 @@ namespace Brimerel.MIP.AI.AIServices
             Task.Run(() =>
             {
                 return DoGetReport(requestId, filename);
-            });
+            }).ContinueWith(t => UpdateStateError(requestId, "GetReport", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             returnNow.ReturnCode = 2;
 

@@ -297,7 +297,7 @@ namespace Brimerel.MIP.AI.AIServices
                 else if (property.Name.Equals("duration", StringComparison.CurrentCultureIgnoreCase))
                 {
                     object dur = property.GetValue(otherReturnValue, null);
-                    if (dur.GetType() == typeof(TimeSpan))
+                    if (dur is TimeSpan)
                     {
                         DurationSpan = (TimeSpan)dur;
                     }
@@ -374,7 +374,7 @@ namespace Brimerel.MIP.AI.AIServices
         }
         public SiLASubstate GetSubState()
         {
-            return _subState.Value;
+            return _subState ?? SiLASubstate.notSpecified;
         }
 
         public bool MoveToNextState(TransitionType type)
@@ -391,7 +391,12 @@ namespace Brimerel.MIP.AI.AIServices
 
         public bool IsValidTransition(TransitionType type)
         {
+            // GetNextState also sets the sub-state and the error request flag, which a check keeps.
+            SiLASubstate? subState = _subState;
+            bool inErrorRequest = _inErrorRequest;
             State? nextState = GetNextState(type);
+            _subState = subState;
+            _inErrorRequest = inErrorRequest;
 
             return nextState != null;
         }
@@ -811,7 +816,7 @@ namespace Brimerel.MIP.AI.AIServices
             for (int i = 0; i < testparam.Length; i++)
             {
                 object[] attrs = testparam[i].GetCustomAttributes(typeof(WsdlParamOrReturnDocumentationAttribute), false);
-                if (attrs.Length == 1)
+                if (attrs.Length > 0)
                 {
                     WsdlParamOrReturnDocumentationAttribute formal = (WsdlParamOrReturnDocumentationAttribute)attrs[0];
                     XmlElement parameter = owner.CreateElement("Parameter");
@@ -901,6 +906,7 @@ namespace Brimerel.MIP.AI.AIServices
                             InsertValueAttributes(owner, returnsElement, formal.Value7Name, formal.Value7Type, formal.Value7Unit);
                             InsertValueAttributes(owner, returnsElement, formal.Value8Name, formal.Value8Type, formal.Value8Unit);
                             InsertValueAttributes(owner, returnsElement, formal.Value9Name, formal.Value9Type, formal.Value9Unit);
+                            InsertValueAttributes(owner, returnsElement, formal.Value10Name, formal.Value10Type, formal.Value10Unit);
                             
                         }
                     }

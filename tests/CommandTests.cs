@@ -76,6 +76,24 @@ namespace Brimerel.MIP.AI.AIServices.Tests
             }
         }
 
+        [Fact]
+        public void UnlockDevice_StopsTheLockTimeout()
+        {
+            using (Device device = new Device())
+            {
+                device.Reset(1);
+                device.Finish(1);
+                device.Service.LockDevice(2, "pms-lock", "4", device.ReceiverUri, "pms1");
+                device.Finish(2);
+                device.Service.UnlockDevice(3, "pms-lock");
+                device.Finish(3);
+                device.Service.LockDevice(4, "pms-lock", string.Empty, device.ReceiverUri, "pms1");
+                device.Finish(4);
+                Thread.Sleep(5000);
+                Assert.Equal("True", Locked(device));
+            }
+        }
+
         [Theory]
         [InlineData("2")]
         [InlineData("PT2S")]
@@ -101,11 +119,13 @@ namespace Brimerel.MIP.AI.AIServices.Tests
                 device.Ready();
                 Assert.Equal(2, device.Service.OpenDoor(3, string.Empty).ReturnCode);
                 Assert.Equal("OpenDoor()", device.Finish(3).Message);
+                Assert.InRange(device.Received.IndexOf("message=Plate carrier moved out"), 0, device.Received.IndexOf("ResponseEvent requestId=3 "));
                 Assert.Equal(2, device.Service.PrepareForOutput(4, string.Empty, 1).ReturnCode);
                 Assert.Equal("PrepareForOutput()", device.Finish(4).Message);
                 Assert.True(Device.WaitFor(() => device.StatusMessages().Count(m => m == "Plate carrier moved out") == 2));
                 Assert.Equal(2, device.Service.CloseDoor(5, string.Empty).ReturnCode);
                 Assert.Equal("CloseDoor()", device.Finish(5).Message);
+                Assert.InRange(device.Received.IndexOf("message=Plate carrier moved in"), 0, device.Received.IndexOf("ResponseEvent requestId=5 "));
                 Assert.Equal(2, device.Service.PrepareForInput(6, string.Empty, 1).ReturnCode);
                 Event response = device.Finish(6);
                 Assert.Equal("PrepareForInput()", response.Message);
@@ -177,8 +197,8 @@ namespace Brimerel.MIP.AI.AIServices.Tests
                 Assert.Equal(3, device.Finish(4).Code);
                 XElement step = XDocument.Load(session).Descendants("Measurement").Single();
                 Assert.Equal(new[] { "2", "485", "535", "2" }, new[] { "Kind", "Wavelength1", "Wavelength2", "FilterPosition" }.Select(a => (string)step.Attribute(a)));
-                device.Service.SetParameters(5, string.Empty, Parameters("Float64", "GasAtmosphereO2", "7"));
-                device.Finish(5);
+                device.Service.SetParameters(5, string.Empty, Parameters("Float64", "GasAtmosphereO2", "7", "String", string.Empty, "unnamed").Replace(" name=\"\"", string.Empty).Replace("<ParameterSet>", "<ParameterSet><!-- oxygen alone -->"));
+                Assert.Equal("SetParameters(): Completed", device.Finish(5).Message);
                 device.Service.SetParameters(6, string.Empty, Parameters("Float64", "GasAtmosphereCO2", "8"));
                 device.Finish(6);
                 Assert.True(Device.WaitFor(() => device.StatusMessages().Any(m => m.Contains("oxygen target level: 7%, carbon dioxide level: 8%"))), device.Received);
@@ -206,6 +226,8 @@ namespace Brimerel.MIP.AI.AIServices.Tests
                     Assert.Equal(9, response.Code);
                     Assert.Equal("SetParameters() completed with an error: " + c[3], response.Message);
                 }
+                device.Service.SetParameters(requestId, string.Empty, "<Parameters />");
+                Assert.Equal("SetParameters() completed with an error: ParameterSet not found", device.Finish(requestId++).Message);
                 device.Service.SetParameters(requestId, string.Empty, "<ParameterSet>");
                 Assert.Equal(13, device.Finish(requestId).Code);
             }

@@ -87,9 +87,15 @@ namespace Brimerel.MIP.AI.AIServices.Tests
             Assert.True(WaitFor(() => (index = Find(header)) >= 0 && Lines(_received).Count > index + 1), "no ResponseEvent for " + requestId + ": " + Received);
             List<string> lines = Lines(_received);
             Match match = header.Match(lines[index]);
-            string xml = string.Join("\n", lines.Skip(index + 1).TakeWhile(l => !Regex.IsMatch(l, "^(Response|Status|Data|Error)Event ")));
             Assert.True(WaitFor(() => Status(requestId).ReturnCode != 6));
-            return new Event { Code = int.Parse(match.Groups[1].Value), Message = match.Groups[2].Value, Xml = xml };
+            return new Event { Code = int.Parse(match.Groups[1].Value), Message = match.Groups[2].Value, Xml = XmlAfter(lines, index) };
+        }
+
+        /// <summary>The XML of the first StatusEvent with this message.</summary>
+        public string StatusXml(string message)
+        {
+            List<string> lines = Lines(_received);
+            return XmlAfter(lines, lines.FindIndex(l => l.StartsWith("StatusEvent ") && l.EndsWith(" message=" + message)));
         }
 
         public SiLAReturnValue Status(int requestId, Action<State, string> read = null)
@@ -140,6 +146,11 @@ namespace Brimerel.MIP.AI.AIServices.Tests
                 try { process.Kill(); } catch (InvalidOperationException) { }
             }
             try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+
+        private static string XmlAfter(List<string> lines, int index)
+        {
+            return string.Join("\n", lines.Skip(index + 1).TakeWhile(l => !Regex.IsMatch(l, "^(Response|Status|Data|Error)Event ")));
         }
 
         private int Find(Regex header)

@@ -132,10 +132,28 @@ namespace Brimerel.MIP.AI.AIServices.Tests
             using (Device device = new Device())
             {
                 device.Ready();
-                device.Service.ExecuteMethod(3, Path.Combine(_folder, "missing.xml"), string.Empty, 1);
+                device.Service.ExecuteMethod(3, Path.Combine(_folder, "missing & gone.xml"), string.Empty, 1);
                 Event response = device.Finish(3);
                 Assert.Equal(13, response.Code);
                 Assert.Contains("cannot be opened", response.Message);
+                Assert.Contains("missing & gone.xml cannot be opened", XDocument.Parse(response.Xml).Descendants("message").Single().Value);
+            }
+        }
+
+        [Fact]
+        public void ExecuteMethod_NamesWithMarkup_KeepTheEventsWellFormed()
+        {
+            using (Device device = new Device())
+            {
+                device.Ready();
+                string path = Path.Combine(_folder, "markup.xml");
+                File.WriteAllText(path, "<Session Name=\"R&amp;D\"><PlateLayout><Plate Name=\"Plate 1\" /></PlateLayout><Protocol><Measurement Name=\"A &lt; B\" Kind=\"1\" Wavelength1=\"450\" /></Protocol></Session>");
+                device.Service.ExecuteMethod(3, path, string.Empty, 1);
+                Event response = device.Finish(3);
+                Assert.Contains("R&D", XDocument.Parse(response.Xml).Root.Elements("ParameterSet").Select(s => s.Value).First());
+                string started = "Step A < B started, executing protocol 1/1";
+                Assert.Contains(started, device.StatusMessages());
+                Assert.Equal(started, XDocument.Parse(device.StatusXml(started)).Root.Element("StatusMessage").Value);
             }
         }
 

@@ -134,6 +134,11 @@ namespace Brimerel.MIP.AI.AIServices.Tests
                 Event response = device.Finish(1);
                 Assert.Equal(3, response.Code);
                 Assert.StartsWith("Reset(): Completed", response.Message);
+                device.Reset(2, false, "http://localhost:1/EventReceiver");
+                Assert.True(Device.WaitFor(() => device.State() == State.Standby));
+                Assert.Equal(6, device.Status(2).ReturnCode);
+                Assert.Equal(2, device.Reset(2).ReturnCode);
+                Assert.Equal(3, device.Finish(2).Code);
             }
         }
 
@@ -148,9 +153,11 @@ namespace Brimerel.MIP.AI.AIServices.Tests
                 device.Service.GetDeviceIdentification(2, string.Empty, out identification);
                 Assert.Equal("Simulation mode", identification.DeviceName);
                 Assert.Equal("0000-0000", identification.DeviceSerialNumber);
-                device.Reset(3, false);
+                device.Reset(3, true);
                 device.Finish(3);
-                device.Service.GetDeviceIdentification(4, string.Empty, out identification);
+                device.Reset(4, false);
+                device.Finish(4);
+                device.Service.GetDeviceIdentification(5, string.Empty, out identification);
                 Assert.Equal("SIMULATOR-0001", identification.DeviceSerialNumber);
                 Assert.Equal("Simulated plate reader", identification.DeviceName);
             }

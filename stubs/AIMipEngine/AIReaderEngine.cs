@@ -1,6 +1,8 @@
 // Plain stand-in for the maker's reader engine: door, incubator and gas of the simulated plate reader.
+// The plate carrier takes a moment to move, as a real one does.
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Brimerel.MIP.AI.AIEngine
@@ -8,14 +10,17 @@ namespace Brimerel.MIP.AI.AIEngine
     public class AIReaderEngine : AIMipEngine
     {
         private const double MaxIncubatorTemperature = 45;
+        private const int CarrierTravelMilliseconds = 300;
 
         public void OpenDoor(string serialNumber)
         {
+            Thread.Sleep(CarrierTravelMilliseconds);
             OnNewStatusEvent("Plate carrier moved out");
         }
 
         public void CloseDoor(string serialNumber)
         {
+            Thread.Sleep(CarrierTravelMilliseconds);
             OnNewStatusEvent("Plate carrier moved in");
         }
 
