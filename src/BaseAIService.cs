@@ -82,7 +82,7 @@ namespace Brimerel.MIP.AI.AIServices
         /// Used only when the event receiver URI is "holo". GetStatus returns this text once as its
         /// message and then clears it.
         /// </summary>
-        protected string _kissanluukku = string.Empty;
+        protected string _lastAnimlResult = string.Empty;
         protected int _executionCurrentIteration = -1;
         protected bool _keepCurrentState;
         protected bool _isAiDeviceInSettings;
@@ -254,8 +254,8 @@ namespace Brimerel.MIP.AI.AIServices
 
             if (_eventReceiverURI == "holo")
             {
-                retVal.Message = _kissanluukku == String.Empty ? String.Empty : _kissanluukku;
-                _kissanluukku = String.Empty;
+                retVal.Message = _lastAnimlResult == String.Empty ? String.Empty : _lastAnimlResult;
+                _lastAnimlResult = String.Empty;
             }
             return retVal;
         }

@@ -197,7 +197,7 @@ namespace Brimerel.MIP.AI.AIServices
                 }
             }
 
-            _kissanluukku = animlResult;
+            _lastAnimlResult = animlResult;
             report = MessageGenerator.GenerateXMLReturnValue(new SiLAReturnValue()
             {
                 ReturnCode = ANIML_RESULT,
