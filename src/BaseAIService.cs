@@ -185,7 +185,7 @@ namespace Brimerel.MIP.AI.AIServices
         /// </summary>
         public SiLAReturnValue GetDeviceIdentification(int requestId, string lockId, out SiLADeviceIdentification deviceDescription)
         {
-            SiLAReturnValue retVal = new SiLAReturnValue(_siLADeviceClass, TimeSpan.MaxValue, string.Empty, 1);
+            SiLAReturnValue retVal = new SiLAReturnValue(_siLADeviceClass, TimeSpan.MaxValue, string.Empty, SiLAReturnCodes.Success);
             //Is instrument ok
             if (_instrument != null && _aiEngine.IsInstrumentConnectionOk)
             {
@@ -203,14 +203,14 @@ namespace Brimerel.MIP.AI.AIServices
             }
             else
             {
-                retVal.ReturnCode = 12; //12-FinishedWithWarning 13-ErrorInPreviousCmdExecution
+                retVal.ReturnCode = SiLAReturnCodes.FinishedWithWarning;
                 retVal.Message = "No instrument connection";
                 deviceDescription = null;
             }
 
             //Checking wrong requestId
             if (requestId < 1 || _requestCatalog.ContainsKey(requestId))
-                retVal.ReturnCode = 6;
+                retVal.ReturnCode = SiLAReturnCodes.RequestIdError;
             return retVal;
         }
 
@@ -220,7 +220,7 @@ namespace Brimerel.MIP.AI.AIServices
         /// </summary>
         public SiLAReturnValue GetStatus(int requestId, out string deviceId, out State state, out SiLACommandDescription[] subStates, out bool locked, out string PMSId, out DateTime currentTime)
         {
-            SiLAReturnValue retVal = new SiLAReturnValue(_siLADeviceClass, TimeSpan.MaxValue, string.Empty, 1);
+            SiLAReturnValue retVal = new SiLAReturnValue(_siLADeviceClass, TimeSpan.MaxValue, string.Empty, SiLAReturnCodes.Success);
             deviceId = _deviceId;
             locked = _isLocked;
             PMSId = _pmsId;
@@ -250,7 +250,7 @@ namespace Brimerel.MIP.AI.AIServices
             }
             //Checking wrong requestId
             if (requestId < 1 || _requestCatalog.ContainsKey(requestId))
-                retVal.ReturnCode = 6;
+                retVal.ReturnCode = SiLAReturnCodes.RequestIdError;
 
             if (_eventReceiverURI == "holo")
             {
@@ -271,7 +271,7 @@ namespace Brimerel.MIP.AI.AIServices
             // Without an engine connection, only a simulated reset is accepted.
             if (!_aiEngine.IsConnectionAvailable && !simulationMode)
             {
-                retVal.ReturnCode = 9;
+                retVal.ReturnCode = SiLAReturnCodes.CommandNotAllowed;
                 return retVal;
             }
             // Runs before the identity checks below, so on success the state machine has already
@@ -297,7 +297,7 @@ namespace Brimerel.MIP.AI.AIServices
             {
                 if (!simulationMode)
                 {
-                    retVal.ReturnCode = 7; //Device not found
+                    retVal.ReturnCode = SiLAReturnCodes.DeviceIdError; //Device not found
                     _stateMachine.MoveToNextState(TransitionType.Error);
                     return retVal;
                 }
@@ -335,7 +335,7 @@ namespace Brimerel.MIP.AI.AIServices
             // The work runs in the background. The caller gets code 2 now and the outcome later
             // through ResponseEvent.
             Task.Run(() => DoReset(requestId));
-            retVal.ReturnCode = 2;
+            retVal.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
             return retVal;
         }
 
@@ -350,7 +350,7 @@ namespace Brimerel.MIP.AI.AIServices
             }
             GenerateNewRequest(requestId, "UnlockDevice");
             Task.Run(() => { DoUnlock(requestId); });
-            retVal.ReturnCode = 2;
+            retVal.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
             return retVal;
         }
 
@@ -365,7 +365,7 @@ namespace Brimerel.MIP.AI.AIServices
             }
             GenerateNewRequest(requestId, "LockDevice");
             Task.Run(() => { DoLock(requestId, lockId, lockTimeout); });
-            retVal.ReturnCode = 2;
+            retVal.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
             return retVal;
         }
 
@@ -380,7 +380,7 @@ namespace Brimerel.MIP.AI.AIServices
             }
             GenerateNewRequest(requestId, "Initialize");
             Task.Run(() => { DoInitialize(requestId); });
-            retVal.ReturnCode = 2;
+            retVal.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
             return retVal;
         }
 
@@ -401,7 +401,7 @@ namespace Brimerel.MIP.AI.AIServices
             }
             GenerateNewRequest(requestId, "Abort");
             Task.Run(() => DoAbort(requestId));
-            retVal.ReturnCode = 2;
+            retVal.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
             return retVal;
         }
 
@@ -419,7 +419,7 @@ namespace Brimerel.MIP.AI.AIServices
             }
             GenerateNewRequest(requestId, "GetErrors");
             Task.Run(() => DoGetErrors(requestId));
-            retVal.ReturnCode = 2;
+            retVal.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
             return retVal;
         }
 
@@ -454,8 +454,8 @@ namespace Brimerel.MIP.AI.AIServices
             if (executionReq != null)
                 UpdateState(executionReq.RequestId, _requestCatalog.Values
                     .Where(x => x.RequestId == executionReq.RequestId)
-                    .Select(x => x.CommandName).First() + "() aborted", TraceEventType.Information, TransitionType.OK, RETURN_XML, (int)SiLAReturnCodes.AsyncCmdFinished);
-            UpdateState(requestId, "Abort(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, (int)SiLAReturnCodes.AsyncCmdFinished);
+                    .Select(x => x.CommandName).First() + "() aborted", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
+            UpdateState(requestId, "Abort(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         private void DoGetErrors(int requestId)
@@ -463,7 +463,7 @@ namespace Brimerel.MIP.AI.AIServices
             if (_simulationMode)
             {
                 SimulateOperation();
-                UpdateState(requestId, "GetErrors(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, (int)SiLAReturnCodes.AsyncCmdFinished);
+                UpdateState(requestId, "GetErrors(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
                 return;
             }
             if (!IsConnected)
@@ -496,7 +496,7 @@ namespace Brimerel.MIP.AI.AIServices
                 }
                 else
                 {
-                    UpdateStateError(requestId, "Lock", "The lock request not accepted because the given lockId is empty", 11);
+                    UpdateStateError(requestId, "Lock", "The lock request not accepted because the given lockId is empty", SiLAReturnCodes.InvalidCmdParameter);
                     return;
                 }
             }
@@ -540,7 +540,7 @@ namespace Brimerel.MIP.AI.AIServices
             // requestId 0 comes from the lock timer. There is no catalog entry to answer, so only
             // the state is moved.
             if (requestId != 0)
-                UpdateState(requestId, msg, TraceEventType.Information, TransitionType.Unlock, RETURN_XML, (int)SiLAReturnCodes.AsyncCmdFinished);
+                UpdateState(requestId, msg, TraceEventType.Information, TransitionType.Unlock, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
             else
                 _stateMachine.MoveToNextState(TransitionType.Unlock);
         }
@@ -567,13 +567,13 @@ namespace Brimerel.MIP.AI.AIServices
         {
             //Is it locked and lock_ids match
             if (_isLocked && _lockId != lockId)
-                return 5; //SiLAReturnCodes.LockIdError
+                return SiLAReturnCodes.LockIdError;
 
             //Checking wrong requestId
             if (requestId < 1 || (_requestCatalog.ContainsKey(requestId) && type != TransitionType.Reset))
-                return 6; //SiLAReturnCodes.RequestIdError
+                return SiLAReturnCodes.RequestIdError;
             if (!_stateMachine.IsValidTransition(type))
-                return 9; //SiLAReturnCodes.CommandNotAllowed
+                return SiLAReturnCodes.CommandNotAllowed;
             switch (type)
             {
                 case TransitionType.Pause:
@@ -780,12 +780,12 @@ namespace Brimerel.MIP.AI.AIServices
             _stateMachine.MoveToNextState(transitionType);
         }
 
-        protected void UpdateStateError(int requestId, string method, string message, int code = 13)//SiLAReturnCodes.ErrorInPreviousCmdExecution
+        protected void UpdateStateError(int requestId, string method, string message, int code = SiLAReturnCodes.ErrorInPreviousCmdExecution)
         {
             string msg = string.Format("{0}() completed with an error: {1}", method, message);
             // Codes 13, 7 and 11 move the state machine to Error. Any other code returns an Error
             // XML value and leaves the state with an OK transition.
-            if (code == 13 || code == 7 || code == 11)
+            if (code == SiLAReturnCodes.ErrorInPreviousCmdExecution || code == SiLAReturnCodes.DeviceIdError || code == SiLAReturnCodes.InvalidCmdParameter)
             {
                 // The message tag takes XML content as it is, so the text is escaped here.
                 string errMsg = MessageGenerator.GenerateXMLReturnValue(new SiLAReturnValue()

@@ -301,7 +301,7 @@ namespace Brimerel.MIP.AI.AIServices
 
                     if (!(bool)_aiHelpers.GetMethod("SaveReport").Invoke(_aiEngine, new Object[] { fileName, exportCommand, array, savedXmlData.AutoExportSettings.FileWriteOption }))
                     {
-                        UpdateStateError(requestId, _requestCatalog.Values.Where(x => x.RequestId == requestId).Select(x => x.CommandName).First(), "Error when saving the report. Make sure that the file is not currently open.", 12);
+                        UpdateStateError(requestId, _requestCatalog.Values.Where(x => x.RequestId == requestId).Select(x => x.CommandName).First(), "Error when saving the report. Make sure that the file is not currently open.", SiLAReturnCodes.FinishedWithWarning);
                         return false;
                     }
                 }
@@ -353,7 +353,7 @@ namespace Brimerel.MIP.AI.AIServices
 
                 if (!(bool)_aiHelpers.GetMethod("SaveReport").Invoke(_aiEngine, new Object[] { fileName, exportCommand, array, savedXmlData.AutoExportSettings.FileWriteOption }))
                 {
-                    UpdateStateError(requestId, _requestCatalog.Values.Where(x => x.RequestId == requestId).Select(x => x.CommandName).First(), "Error when saving the report. Make sure that the file is not currently open.", 12);
+                    UpdateStateError(requestId, _requestCatalog.Values.Where(x => x.RequestId == requestId).Select(x => x.CommandName).First(), "Error when saving the report. Make sure that the file is not currently open.", SiLAReturnCodes.FinishedWithWarning);
                     return false;
                 }
 
@@ -368,7 +368,7 @@ namespace Brimerel.MIP.AI.AIServices
                 }
                 else
                 {
-                    UpdateStateError(requestId, _requestCatalog.Values.Where(x => x.RequestId == requestId).Select(x => x.CommandName).First(), "Error when sending the report. Make sure that you have successfully defined email server, sender and receiver email address.", 12);
+                    UpdateStateError(requestId, _requestCatalog.Values.Where(x => x.RequestId == requestId).Select(x => x.CommandName).First(), "Error when sending the report. Make sure that you have successfully defined email server, sender and receiver email address.", SiLAReturnCodes.FinishedWithWarning);
                     return false;
                 }
 

@@ -35,13 +35,13 @@ namespace Brimerel.MIP.AI.AIServices
             {
                 if (!IsConnected)
                 {
-                    UpdateStateError(requestId, commandName, "No instrument found", 13);
+                    UpdateStateError(requestId, commandName, "No instrument found", SiLAReturnCodes.ErrorInPreviousCmdExecution);
                     return;
                 }
                 _readerAIEngine.GetMethod("OpenDoor").Invoke(_aiEngine,
                     new object[] { _instrument.SerialNumber });
             }
-            UpdateState(requestId, commandName + "()", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
+            UpdateState(requestId, commandName + "()", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         private void DoCloseDoor(int requestId, string commandName)
@@ -54,12 +54,12 @@ namespace Brimerel.MIP.AI.AIServices
             {
                 if (!IsConnected)
                 {
-                    UpdateStateError(requestId, commandName, "No instrument found", 13);
+                    UpdateStateError(requestId, commandName, "No instrument found", SiLAReturnCodes.ErrorInPreviousCmdExecution);
                     return;
                 }
                 _readerAIEngine.GetMethod("CloseDoor").Invoke(_aiEngine, new object[] {_instrument.SerialNumber});
             }
-            UpdateState(requestId, commandName + "()", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
+            UpdateState(requestId, commandName + "()", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         private async Task DoSetTemperature(int requestId, double temperature)
@@ -72,18 +72,18 @@ namespace Brimerel.MIP.AI.AIServices
             {
                 if (!IsConnected)
                 {
-                    UpdateStateError(requestId, "SetTemperature", "No instrument found", 13);
+                    UpdateStateError(requestId, "SetTemperature", "No instrument found", SiLAReturnCodes.ErrorInPreviousCmdExecution);
                     return;
                 }
 
                 if (!await (Task<bool>) _readerAIEngine.GetMethod("SetTemperature")
                     .Invoke(_aiEngine, new object[] {temperature}))
                 {
-                    UpdateStateError(requestId, "SetTemperature", "Cannot execute the set command", 9);
+                    UpdateStateError(requestId, "SetTemperature", "Cannot execute the set command", SiLAReturnCodes.CommandNotAllowed);
                     return;
                 }
             }
-            UpdateState(requestId, "SetTemperature(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
+            UpdateState(requestId, "SetTemperature(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         private async Task DoGetTemperature(int requestId)
@@ -97,7 +97,7 @@ namespace Brimerel.MIP.AI.AIServices
             {
                 if (!IsConnected)
                 {
-                    UpdateStateError(requestId, "GetTemperature", "No instrument found", 13);
+                    UpdateStateError(requestId, "GetTemperature", "No instrument found", SiLAReturnCodes.ErrorInPreviousCmdExecution);
                     return;
                 }
 
@@ -112,7 +112,7 @@ namespace Brimerel.MIP.AI.AIServices
                 fullResultString = MessageGenerator.GenerateXMLReturnValue(parameters);
             }
 
-            UpdateState(requestId, "DoGetTemperature()", TraceEventType.Information, TransitionType.OK, fullResultString, 3);
+            UpdateState(requestId, "DoGetTemperature()", TraceEventType.Information, TransitionType.OK, fullResultString, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         private void DoGetParameters(int requestId)
@@ -135,7 +135,7 @@ namespace Brimerel.MIP.AI.AIServices
 
             fullResultString = MessageGenerator.FormatXml(pars);
 
-            UpdateState(requestId, "GetParameters(): Completed", TraceEventType.Information, TransitionType.OK, fullResultString, 3);
+            UpdateState(requestId, "GetParameters(): Completed", TraceEventType.Information, TransitionType.OK, fullResultString, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         private async void DoSetParameters(int requestId, string paramsXML)
@@ -148,7 +148,7 @@ namespace Brimerel.MIP.AI.AIServices
             {
                 if (!IsConnected)
                 {
-                    UpdateStateError(requestId, "SetParameters", "No instrument found", 13);
+                    UpdateStateError(requestId, "SetParameters", "No instrument found", SiLAReturnCodes.ErrorInPreviousCmdExecution);
                     return;
                 }
                 XmlDocument doc = new XmlDocument();
@@ -158,13 +158,13 @@ namespace Brimerel.MIP.AI.AIServices
                 }
                 catch (Exception ex)
                 {
-                    UpdateStateError(requestId, "SetParameters", "Exception: " + ex.ToString(), 13);
+                    UpdateStateError(requestId, "SetParameters", "Exception: " + ex.ToString(), SiLAReturnCodes.ErrorInPreviousCmdExecution);
                     return;
                 }
                 var parentNode = doc.DocumentElement.SelectNodes("/ParameterSet");
                 if (parentNode.Count == 0)
                 {
-                    UpdateStateError(requestId, "SetParameters", "ParameterSet not found", 9);
+                    UpdateStateError(requestId, "SetParameters", "ParameterSet not found", SiLAReturnCodes.CommandNotAllowed);
                     return;
                 }
                 List<Tuple<string, double>> gasChilds = new List<Tuple<string, double>>();
@@ -212,7 +212,7 @@ namespace Brimerel.MIP.AI.AIServices
 
                     if (!await (Task<bool>)_readerAIEngine.GetMethod("SetGasAtmospheres").Invoke(_aiEngine, new object[] { o2Gas, co2Gas }))
                     {
-                        UpdateStateError(requestId, "SetParameters", "Cannot execute the SetGasAtmospheres command", 9);
+                        UpdateStateError(requestId, "SetParameters", "Cannot execute the SetGasAtmospheres command", SiLAReturnCodes.CommandNotAllowed);
                         return;
                     }
                 }
@@ -238,7 +238,7 @@ namespace Brimerel.MIP.AI.AIServices
                                     {
                                         if (time < 0)
                                         {
-                                            UpdateStateError(requestId, "SetParameters", "UserActionTime cannot be negative", 9);
+                                            UpdateStateError(requestId, "SetParameters", "UserActionTime cannot be negative", SiLAReturnCodes.CommandNotAllowed);
                                             return;
                                         }
 
@@ -246,13 +246,13 @@ namespace Brimerel.MIP.AI.AIServices
                                     }
                                     else
                                     {
-                                        UpdateStateError(requestId, "SetParameters", "UserActionTime value not valid", 9);
+                                        UpdateStateError(requestId, "SetParameters", "UserActionTime value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    UpdateStateError(requestId, "SetParameters", "UserActionTime value not valid", 9);
+                                    UpdateStateError(requestId, "SetParameters", "UserActionTime value not valid", SiLAReturnCodes.CommandNotAllowed);
                                     return;
                                 }
                                 break;
@@ -269,14 +269,14 @@ namespace Brimerel.MIP.AI.AIServices
                                     else
                                     {
                                         UpdateStateError(requestId, "SetParameters",
-                                            "EnableStatusEvent boolean value not valid", 9);
+                                            "EnableStatusEvent boolean value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
                                 else
                                 {
                                     UpdateStateError(requestId, "SetParameters",
-                                        "EnableStatusEvent boolean value not valid", 9);
+                                        "EnableStatusEvent boolean value not valid", SiLAReturnCodes.CommandNotAllowed);
                                     return;
                                 }
                                 break;
@@ -294,20 +294,20 @@ namespace Brimerel.MIP.AI.AIServices
                                                 new object[] { val }))
                                             {
                                                 UpdateStateError(requestId, "SetParameters",
-                                                    "Cannot execute the SetO2GasAtmosphere command", 9);
+                                                    "Cannot execute the SetO2GasAtmosphere command", SiLAReturnCodes.CommandNotAllowed);
                                                 return;
                                             }
                                         }
                                         else
                                         {
                                             UpdateStateError(requestId, "SetParameters",
-                                                "GasAtmosphereO2 value not valid", 9);
+                                                "GasAtmosphereO2 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        UpdateStateError(requestId, "SetParameters", "GasAtmosphereO2 value not valid", 9);
+                                        UpdateStateError(requestId, "SetParameters", "GasAtmosphereO2 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
@@ -326,20 +326,20 @@ namespace Brimerel.MIP.AI.AIServices
                                                 new object[] { val }))
                                             {
                                                 UpdateStateError(requestId, "SetParameters",
-                                                    "Cannot execute the SetCO2GasAtmosphere command", 9);
+                                                    "Cannot execute the SetCO2GasAtmosphere command", SiLAReturnCodes.CommandNotAllowed);
                                                 return;
                                             }
                                         }
                                         else
                                         {
                                             UpdateStateError(requestId, "SetParameters",
-                                                "GasAtmosphereCO2 value not valid", 9);
+                                                "GasAtmosphereCO2 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        UpdateStateError(requestId, "SetParameters", "GasAtmosphereCO2 value not valid", 9);
+                                        UpdateStateError(requestId, "SetParameters", "GasAtmosphereCO2 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
@@ -358,19 +358,19 @@ namespace Brimerel.MIP.AI.AIServices
                                         else
                                         {
                                             UpdateStateError(requestId, "SetParameters",
-                                                "MeasurementStep value not valid", 9);
+                                                "MeasurementStep value not valid", SiLAReturnCodes.CommandNotAllowed);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        UpdateStateError(requestId, "SetParameters", "MeasurementStep value not valid", 9);
+                                        UpdateStateError(requestId, "SetParameters", "MeasurementStep value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    UpdateStateError(requestId, "SetParameters", "MeasurementStep value not valid", 9);
+                                    UpdateStateError(requestId, "SetParameters", "MeasurementStep value not valid", SiLAReturnCodes.CommandNotAllowed);
                                     return;
                                 }
                                 break;
@@ -386,19 +386,19 @@ namespace Brimerel.MIP.AI.AIServices
                                         }
                                         else
                                         {
-                                            UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", 9);
+                                            UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", 9);
+                                        UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", 9);
+                                    UpdateStateError(requestId, "SetParameters", "Wavelength1 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                     return;
                                 }
                                 break;
@@ -414,19 +414,19 @@ namespace Brimerel.MIP.AI.AIServices
                                         }
                                         else
                                         {
-                                            UpdateStateError(requestId, "SetParameters", "Wavelength2 value not valid", 9);
+                                            UpdateStateError(requestId, "SetParameters", "Wavelength2 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        UpdateStateError(requestId, "SetParameters", "Wavelength2 value not valid", 9);
+                                        UpdateStateError(requestId, "SetParameters", "Wavelength2 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    UpdateStateError(requestId, "SetParameters", "Wavelength2 value not valid", 9);
+                                    UpdateStateError(requestId, "SetParameters", "Wavelength2 value not valid", SiLAReturnCodes.CommandNotAllowed);
                                     return;
                                 }
                                 break;
@@ -442,19 +442,19 @@ namespace Brimerel.MIP.AI.AIServices
                                         }
                                         else
                                         {
-                                            UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", 9);
+                                            UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", SiLAReturnCodes.CommandNotAllowed);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", 9);
+                                        UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", 9);
+                                    UpdateStateError(requestId, "SetParameters", "FilterPosition value not valid", SiLAReturnCodes.CommandNotAllowed);
                                     return;
                                 }
                                 break;
@@ -469,14 +469,14 @@ namespace Brimerel.MIP.AI.AIServices
                                     else
                                     {
                                         UpdateStateError(requestId, "SetParameters",
-                                            "Session path contains invalid characters", 9);
+                                            "Session path contains invalid characters", SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
                                 else
                                 {
                                     UpdateStateError(requestId, "SetParameters",
-                                        "Session path value not valid", 9);
+                                        "Session path value not valid", SiLAReturnCodes.CommandNotAllowed);
                                     return;
                                 }
                                 break;
@@ -502,7 +502,7 @@ namespace Brimerel.MIP.AI.AIServices
                                     {
                                         UpdateStateError(requestId, "SetParameters",
                                             "ExportFormat value not valid. Allowed values 'Normal' and 'AniML'.",
-                                            9);
+                                            SiLAReturnCodes.CommandNotAllowed);
                                         return;
                                     }
                                 }
@@ -512,7 +512,7 @@ namespace Brimerel.MIP.AI.AIServices
 
                 }
             }
-            UpdateState(requestId, "SetParameters(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
+            UpdateState(requestId, "SetParameters(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         private bool HasValidPathCharacters(string path)
@@ -535,7 +535,7 @@ namespace Brimerel.MIP.AI.AIServices
             if (_simulationMode)
             {
                 SimulateOperation();
-                UpdateState(requestId, "GetReport(): Completed, there is nothing to export in the simulation mode", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
+                UpdateState(requestId, "GetReport(): Completed, there is nothing to export in the simulation mode", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
 
             }
             else
@@ -547,7 +547,7 @@ namespace Brimerel.MIP.AI.AIServices
                 }
                 catch (Exception ex)
                 {
-                    UpdateStateError(requestId, "GetReport", "Filename is not valid, exception: " + ex.ToString(), 11);
+                    UpdateStateError(requestId, "GetReport", "Filename is not valid, exception: " + ex.ToString(), SiLAReturnCodes.InvalidCmdParameter);
                     return;
                 }
 
@@ -587,24 +587,24 @@ namespace Brimerel.MIP.AI.AIServices
 
                         if (!(bool)_aiHelpers.GetMethod("SaveReport").Invoke(_aiEngine, new object[] { filename, exType, report, SaveOptions.DoNotSaveXml }))
                         {
-                            UpdateStateError(requestId, "GetReport", "Error when saving the report. Make sure that the file is not currently open.", 12);
+                            UpdateStateError(requestId, "GetReport", "Error when saving the report. Make sure that the file is not currently open.", SiLAReturnCodes.FinishedWithWarning);
                             return;
                         }
                     }
                     else
                     {
-                        UpdateStateError(requestId, "GetReport", "Session have not been executed", 13);
+                        UpdateStateError(requestId, "GetReport", "Session have not been executed", SiLAReturnCodes.ErrorInPreviousCmdExecution);
                         return;
                     }
                 }
                 else
                 {
-                    UpdateStateError(requestId, "GetReport", "Session have not been executed", 13);
+                    UpdateStateError(requestId, "GetReport", "Session have not been executed", SiLAReturnCodes.ErrorInPreviousCmdExecution);
                     return;
                 }
             }
 
-            UpdateState(requestId, "GetReport(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, 3);
+            UpdateState(requestId, "GetReport(): Completed", TraceEventType.Information, TransitionType.OK, RETURN_XML, SiLAReturnCodes.AsyncCmdFinished);
         }
 
         public SiLAReturnValue OpenDoor(int requestId, string lockId = null)
@@ -625,7 +625,7 @@ namespace Brimerel.MIP.AI.AIServices
                 DoOpenDoor(requestId, "OpenDoor");
             }).ContinueWith(t => UpdateStateError(requestId, "OpenDoor", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
         }
@@ -648,7 +648,7 @@ namespace Brimerel.MIP.AI.AIServices
                 DoOpenDoor(requestId, "PrepareForOutput");
             }).ContinueWith(t => UpdateStateError(requestId, "PrepareForOutput", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
 
@@ -672,7 +672,7 @@ namespace Brimerel.MIP.AI.AIServices
                 DoCloseDoor(requestId, "CloseDoor");
             }).ContinueWith(t => UpdateStateError(requestId, "CloseDoor", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
         }
@@ -695,7 +695,7 @@ namespace Brimerel.MIP.AI.AIServices
                 DoCloseDoor(requestId, "PrepareForInput");
             }).ContinueWith(t => UpdateStateError(requestId, "PrepareForInput", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
         }
@@ -718,13 +718,13 @@ namespace Brimerel.MIP.AI.AIServices
                 return DoSetTemperature(requestId, temperature);
             }).ContinueWith(t => UpdateStateError(requestId, "SetTemperature", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
         }
         public SiLAReturnValue GetTemperature(int requestId, string lockId)
         {
-            SiLAReturnValue returnNow = new SiLAReturnValue(_siLADeviceClass, System.TimeSpan.MaxValue, String.Empty, 1);
+            SiLAReturnValue returnNow = new SiLAReturnValue(_siLADeviceClass, System.TimeSpan.MaxValue, String.Empty, SiLAReturnCodes.Success);
 
             // First checks if the request is valid
             int? validation = GeneralCommandValidation(requestId, lockId, TransitionType.AnyCommand);
@@ -740,7 +740,7 @@ namespace Brimerel.MIP.AI.AIServices
                 return DoGetTemperature(requestId);
             }).ContinueWith(t => UpdateStateError(requestId, "GetTemperature", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
 
@@ -764,7 +764,7 @@ namespace Brimerel.MIP.AI.AIServices
                 DoGetParameters(requestId);
             });
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
 
@@ -788,7 +788,7 @@ namespace Brimerel.MIP.AI.AIServices
                 DoSetParameters(requestId, paramsXML);
             });
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
         }
@@ -811,7 +811,7 @@ namespace Brimerel.MIP.AI.AIServices
                 return DoGetReport(requestId, filename);
             }).ContinueWith(t => UpdateStateError(requestId, "GetReport", t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
-            returnNow.ReturnCode = 2;
+            returnNow.ReturnCode = SiLAReturnCodes.AsyncCmdAccepted;
 
             return returnNow;
         }
