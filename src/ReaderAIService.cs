@@ -543,7 +543,7 @@ namespace Brimerel.MIP.AI.AIServices
                 try
                 {
                     // Check that the file name is ok
-                    FileInfo aux = new FileInfo(filename);
+                    new FileInfo(filename);
                 }
                 catch (Exception ex)
                 {

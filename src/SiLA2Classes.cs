@@ -548,9 +548,7 @@ namespace Brimerel.MIP.AI.AIServices
         {
             get
             {
-                var mipCulture = CultureInfo.InvariantCulture;
-
-                return mipCulture;
+                return CultureInfo.InvariantCulture;
             }
         }
 
@@ -875,7 +873,7 @@ namespace Brimerel.MIP.AI.AIServices
 
                     XmlAttribute type = owner.CreateAttribute("type", "http://www.w3.org/2001/XMLSchema-instance");
                     type.Prefix = schema.Prefix;
-                    type.InnerText = responseType.ToString();    
+                    type.InnerText = responseType;
                     returnsElement.Attributes.Append(type);
 
                     XmlElement descriptionElement = owner.CreateElement("Description");
@@ -892,9 +890,8 @@ namespace Brimerel.MIP.AI.AIServices
                     {
                         if (responseType.CompareTo(WsdlParamOrReturnDocumentationAttribute.ResponseType.standardResponse.ToString()) == 0)
                         {
-                            int parameterCount = formal.ParameterSetCount;
                             XmlAttribute parameterSetCount = owner.CreateAttribute("parameterSetCount");
-                            parameterSetCount.Value = parameterCount.ToString();
+                            parameterSetCount.Value = formal.ParameterSetCount.ToString();
                             returnsElement.Attributes.Append(parameterSetCount);
 
                             InsertValueAttributes(owner, returnsElement, formal.Value1Name, formal.Value1Type, formal.Value1Unit);
